@@ -211,7 +211,7 @@ namespace PicklistUpdate
                     {
                         // As with batches, an empty bin entry (AbsEntry below 1) is reused and a
                         // used one is extended.
-                        if (binallocations.BinAbsEntry < 1)
+                        if (binallocations.BinAbsEntry > 0)
                             binallocations.Add();
                         binallocations.BinAbsEntry = binAbsEntry;
                         // Links the bin allocation to the batch's index within this line. This
