@@ -49,7 +49,9 @@ public class ProgramTests
         var output = process.StandardOutput.ReadToEnd();
         process.StandardError.ReadToEnd();
         process.WaitForExit();
-        return (output, XElement.Load(Path.Combine(dir, "Company.xml")));
+        var company = XElement.Load(Path.Combine(dir, "Company.xml"));
+        Directory.Delete(dir, true);
+        return (output, company);
     }
 
     static string Allocations(XElement line) =>
