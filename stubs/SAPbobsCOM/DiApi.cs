@@ -164,13 +164,22 @@ namespace SAPbobsCOM
         public BinAllocations BinAllocations => new BinAllocations(Current);
     }
 
-    /// <summary>A line's batches; a line with none holds one empty entry.</summary>
-    public class BatchNumbers : Cursor
+    /// <summary>A line's batches or bins; a line with none holds one empty entry.</summary>
+    public abstract class Allocations : Cursor
     {
-        internal BatchNumbers(XElement line) : base(line, "Batch")
+        internal Allocations(XElement line, XName name) : base(line, name)
         {
             if (Count == 0) AddEntry();
         }
+
+        public double Quantity { set => Current.SetAttributeValue("Quantity", value); }
+
+        public void Add() => AddEntry();
+    }
+
+    public class BatchNumbers : Allocations
+    {
+        internal BatchNumbers(XElement line) : base(line, "Batch") { }
 
         internal static bool IsEmpty(XElement batch) => string.IsNullOrEmpty((string)batch.Attribute("BatchNumber"));
 
@@ -179,19 +188,11 @@ namespace SAPbobsCOM
             get => (string)Current.Attribute("BatchNumber") ?? "";
             set => Current.SetAttributeValue("BatchNumber", value);
         }
-
-        public double Quantity { set => Current.SetAttributeValue("Quantity", value); }
-
-        public void Add() => AddEntry();
     }
 
-    /// <summary>A pick list line's bin allocations; a line with none holds one empty entry.</summary>
-    public class BinAllocations : Cursor
+    public class BinAllocations : Allocations
     {
-        internal BinAllocations(XElement line) : base(line, "Bin")
-        {
-            if (Count == 0) AddEntry();
-        }
+        internal BinAllocations(XElement line) : base(line, "Bin") { }
 
         internal static bool IsEmpty(XElement bin) => ((int?)bin.Attribute("BinAbsEntry") ?? 0) < 1;
 
@@ -201,10 +202,6 @@ namespace SAPbobsCOM
             set => Current.SetAttributeValue("BinAbsEntry", value);
         }
 
-        public double Quantity { set => Current.SetAttributeValue("Quantity", value); }
-
         public int SerialAndBatchNumbersBaseLine { set => Current.SetAttributeValue("SerialAndBatchNumbersBaseLine", value); }
-
-        public void Add() => AddEntry();
     }
 }
