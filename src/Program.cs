@@ -73,10 +73,10 @@ namespace PicklistUpdate
             // The order DocEntry is taken only from the first row; all rows are assumed to belong
             // to that order. An empty first row makes the index at [6] throw.
             var firstRow = PickedRows[0].Replace("\r\n", string.Empty);
-            var sd = firstRow.Split(';')[6];
+            var baseDocEntry = firstRow.Split(';')[6];
 
             // The return value is not checked, so an unknown DocEntry is not reported here.
-            baseDoc.GetByKey(Int32.Parse(sd));
+            baseDoc.GetByKey(Int32.Parse(baseDocEntry));
 
             foreach (var pickedRow in PickedRows)
             {
