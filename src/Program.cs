@@ -137,8 +137,7 @@ namespace PicklistUpdate
             // A failed update is only reported, not thrown, so the pick list step still runs.
             if (retval != 0)
             {
-                var errorText = company.GetLastErrorDescription();
-                Console.WriteLine("   ERROR: " + retval + " " + errorText);
+                Console.WriteLine("   ERROR: " + retval + " " + company.GetLastErrorDescription());
             }
 
             mySW.Stop();
@@ -230,8 +229,7 @@ namespace PicklistUpdate
 
             if (retval != 0)
             {
-                var errorText = company.GetLastErrorDescription();
-                Console.WriteLine("   ERROR: " + retval + " " + errorText);
+                Console.WriteLine("   ERROR: " + retval + " " + company.GetLastErrorDescription());
             }
 
             mySW.Stop();
